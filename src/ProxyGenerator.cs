@@ -14,7 +14,7 @@ namespace DataStorageDataSync
         {
             if (string.IsNullOrEmpty(centralServiceHost))
             {
-                throw new EndpointNotFoundException();
+                throw new EndpointNotFoundException("No central server host given.");
             }
 
             NetTcpBinding binding = DataStorageUtils.GetTcpStreamingBinding();
