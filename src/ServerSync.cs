@@ -204,7 +204,7 @@ namespace DataStorageDataSync
                     // are still processed.
                     if (!alFilesOnCentral.Contains(fileInCache))
                     {
-                        string strFileFullPathInCache = strCachedModelDataFolder + '\\' + fileInCache;
+                        string strFileFullPathInCache = Path.Combine(strCachedModelDataFolder, fileInCache);
                         DataStorageUtility.Logging.LogUtility.logComment("Deleting file: " + strFileFullPathInCache);
                         try
                         {
@@ -249,7 +249,7 @@ namespace DataStorageDataSync
                             }
 
                             // If we are here, this means there are more files to sync
-                            ThreadPool.QueueUserWorkItem(new WaitCallback(UpdateModelCache), strCachedModelDataFolder + '\\' + enumer.Current);
+                            ThreadPool.QueueUserWorkItem(new WaitCallback(UpdateModelCache), Path.Combine(strCachedModelDataFolder, (string)enumer.Current));
 
                         }
                         // Now we need to check all threads are done
