@@ -8,41 +8,41 @@ namespace DataStorageDataSync
 {
     /// <summary>
     /// A SQLite file that tracks uploads: one table of the files still uploading, one of the files
-    /// whose upload failed. Each call runs on its own, so several trackers may be open on one file.
+    /// whose upload failed. Each call opens the file on its own, so several trackers may be open on
+    /// one file; once one of them deletes it, the others find nothing to read or remove.
     /// </summary>
     public class AsyncUploadTracker : IDisposable
     {
         public static readonly string sTrackerFileNameSuffix = "AsyncUploadTracker.db3";
         public static readonly string sExceptionDelimiter = "#EXCEPTION#";
 
-        private const string sCmdTxtCreateUploadTable = "CREATE TABLE IF NOT EXISTS AsyncUpload (FileName TEXT PRIMARY KEY ON CONFLICT REPLACE)";
-        private const string sCmdTxtCreateExceptionTable = "CREATE TABLE IF NOT EXISTS AsyncUploadExceptions (FileName TEXT)";
+        private const string sCmdTxtCreateTables = "CREATE TABLE IF NOT EXISTS AsyncUpload (FileName TEXT PRIMARY KEY ON CONFLICT REPLACE); " +
+            "CREATE TABLE IF NOT EXISTS AsyncUploadExceptions (FileName TEXT)";
+
+        // Keeps a delete from coming between another tracker's check for the file and its use.
+        private static readonly object sFileLock = new object();
 
         private readonly string mTrackerFilePath;
-        private readonly SQLiteConnectionManager mConnection;
+        private bool mDisposed;
 
         public AsyncUploadTracker(string trackerFilePath)
         {
             mTrackerFilePath = trackerFilePath;
-            // Opening creates the file when it is missing.
-            mConnection = new SQLiteConnectionManager("Data Source=\"" + trackerFilePath + "\"");
-            Execute(sCmdTxtCreateUploadTable, null);
-            Execute(sCmdTxtCreateExceptionTable, null);
         }
 
         public void AddFileInfo(string fileName)
         {
-            Execute("INSERT INTO AsyncUpload (FileName) VALUES (@FileName)", fileName);
+            Execute("INSERT INTO AsyncUpload (FileName) VALUES (@FileName)", fileName, true);
         }
 
         public void RemoveFileInfo(string fileName)
         {
-            Execute("DELETE FROM AsyncUpload WHERE FileName = @FileName", fileName);
+            Execute("DELETE FROM AsyncUpload WHERE FileName = @FileName", fileName, false);
         }
 
         public void LogException(string fileName)
         {
-            Execute("INSERT INTO AsyncUploadExceptions (FileName) VALUES (@FileName)", fileName);
+            Execute("INSERT INTO AsyncUploadExceptions (FileName) VALUES (@FileName)", fileName, true);
         }
 
         public bool IsUploadInProgress(string fileName)
@@ -74,50 +74,74 @@ namespace DataStorageDataSync
         }
 
         /// <summary>
-        /// Closes this tracker and removes its file.
+        /// Removes the tracker's file, and with it every record.
         /// </summary>
         public void Delete()
         {
-            Dispose();
-            File.Delete(mTrackerFilePath);
+            ObjectDisposedException.ThrowIf(mDisposed, this);
+            lock (sFileLock)
+            {
+                File.Delete(mTrackerFilePath);
+            }
         }
 
         public void Dispose()
         {
-            mConnection.Dispose();
+            mDisposed = true;
         }
 
-        private SQLiteCommand CreateCommand(string cmdTxt, string fileName)
+        /// <summary>
+        /// Runs cmdTxt on the tracker's file; a missing file is created first when bCreate, else
+        /// there is nothing to change.
+        /// </summary>
+        private void Execute(string cmdTxt, string fileName, bool bCreate)
         {
-            SQLiteCommand cmd = mConnection.Connection.CreateCommand();
-            cmd.CommandText = cmdTxt;
-            if (fileName != null)
+            Run(bCreate, cmd =>
             {
+                cmd.CommandText = cmdTxt;
                 cmd.Parameters.AddWithValue("@FileName", fileName);
-            }
-            return cmd;
-        }
-
-        private void Execute(string cmdTxt, string fileName)
-        {
-            using (SQLiteCommand cmd = CreateCommand(cmdTxt, fileName))
-            {
                 cmd.ExecuteNonQuery();
-            }
+            });
         }
 
         private List<string> ReadFileNames(string cmdTxt, string fileName)
         {
             List<string> fileNames = new List<string>();
-            using (SQLiteCommand cmd = CreateCommand(cmdTxt, fileName))
-            using (SQLiteDataReader reader = cmd.ExecuteReader())
+            Run(false, cmd =>
             {
-                while (reader.Read())
+                cmd.CommandText = cmdTxt;
+                if (fileName != null)
                 {
-                    fileNames.Add(reader.GetString(0));
+                    cmd.Parameters.AddWithValue("@FileName", fileName);
+                }
+                using (SQLiteDataReader reader = cmd.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        fileNames.Add(reader.GetString(0));
+                    }
+                }
+            });
+            return fileNames;
+        }
+
+        private void Run(bool bCreate, Action<SQLiteCommand> action)
+        {
+            ObjectDisposedException.ThrowIf(mDisposed, this);
+            lock (sFileLock)
+            {
+                if (!bCreate && !File.Exists(mTrackerFilePath))
+                {
+                    return;
+                }
+                using (SQLiteConnectionManager dbConnection = new SQLiteConnectionManager("Data Source=\"" + mTrackerFilePath + "\""))
+                using (SQLiteCommand cmd = dbConnection.Connection.CreateCommand())
+                {
+                    cmd.CommandText = sCmdTxtCreateTables;
+                    cmd.ExecuteNonQuery();
+                    action(cmd);
                 }
             }
-            return fileNames;
         }
     }
 }
