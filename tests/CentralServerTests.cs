@@ -57,7 +57,8 @@ namespace DataStorageDataSync.Tests
             Assert.Equal((1, 7), (latest.Major, latest.Minor));
             Assert.Equal((-1, 2), (earliest.Major, earliest.Minor));
             Assert.Equal("Walls.0001.0005.dat", FileDownloadManager.GetStreamFileNamesForVersion(token, "Walls", new VersionNumber(1, 5)));
-            Assert.Equal((-1, -1), (FileDownloadManager.LatestStreamVersion(token, "Roofs").Major, FileDownloadManager.LatestStreamVersion(token, "Roofs").Minor));
+            VersionNumber none = FileDownloadManager.LatestStreamVersion(token, "Roofs");
+            Assert.Equal((-1, -1), (none.Major, none.Minor));
         }
 
         [Fact]
