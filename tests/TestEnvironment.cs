@@ -11,8 +11,8 @@ using Xunit;
 namespace DataStorageDataSync.Tests
 {
     /// <summary>
-    /// One storage root and one in-process central server stand-in for the whole run: the
-    /// library caches the central server name in static state.
+    /// One storage root for the library in this process and one in-process central server
+    /// stand-in for the whole run: the library caches the central server name in static state.
     /// </summary>
     public static class TestEnvironment
     {

@@ -56,7 +56,8 @@ namespace CentralServer
 
         public VersionNumber LatestStreamVersion(ServiceModelSessionToken sessionToken, string streamName)
         {
-            return StreamVersions(sessionToken, streamName).Keys.LastOrDefault() ?? new VersionNumber();
+            VersionNumber earliest;
+            return LatestAndEarliestStreamVersions(sessionToken, streamName, out earliest);
         }
 
         public VersionNumber LatestAndEarliestStreamVersions(ServiceModelSessionToken sessionToken, string streamName, out VersionNumber earliestStreamVersion)
