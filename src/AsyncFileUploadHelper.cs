@@ -296,10 +296,11 @@ namespace DataStorageDataSync
                     }
 
                     // When the file length is an exact multiple of the chunk size, the last pass
-                    // reads nothing; its empty chunk file is neither tracked nor uploaded.
+                    // reads nothing; its empty chunk file is deleted, neither tracked nor uploaded.
                     if (numBytesWritten == 0)
                     {
                         // we might have reached out of range
+                        File.Delete(chunkPath);
                         break;
                     }
 
@@ -387,17 +388,19 @@ namespace DataStorageDataSync
                 {
                     FileSync.GetCentralServerName(out mCentralServer);
                 }
-                IDataService ds = ProxyGenerator.DataProxy(mCentralServer);
-
                 try
                 {
+                    IDataService ds = ProxyGenerator.DataProxy(mCentralServer);
+
                     // This routine will assemble the chunks and store the original
                     // file on central server. For the chunks, it will call Resource
                     // Manager's DeleteFile
                     ds.UploadFinish(state.SessionToken, fileName, state.ModelName, state.CheckSum,
                         state.ChunkSize, state.ChunkFileList);
                 }
-                catch (FaultException<ChunkTransferFault> ex)
+                // A chunk fault, any other fault, a lost connection or a timeout all take the
+                // fallback: an exception escaping this thread-pool thread would end the process.
+                catch (Exception ex) when (ex is CommunicationException || ex is TimeoutException)
                 {
                     LogUtility.logException(ex);
                     // UploadFinish with fail. So upload original (file without chunks)

@@ -103,6 +103,24 @@ namespace DataStorageDataSync.Tests
         }
 
         [Fact]
+        public void UploadAsyncToCentral_WhenCentralCannotAssembleTheChunks_FallsBackAndReportsTheFailure()
+        {
+            string folder = NewUploadFolder(), modelPath = NewModelPath();
+            File.WriteAllBytes(Path.Combine(folder, "Big.0003.dat"), RandomBytes(4096 * 4 * 5 + 9));
+            // A folder in the file's place on central makes the assembly, and then the whole-file
+            // upload, fail with a plain fault.
+            Directory.CreateDirectory(Path.Combine(DataFolderPath(CentralRoot, modelPath), "Big.0003.dat"));
+
+            WithChunking(() =>
+            {
+                AsyncFileUploadHelper.UploadAsyncToCentral(sToken, "Big.0003.dat", folder, modelPath);
+                Assert.Equal("Big.0003.dat", Assert.Throws<AsynchrousFileUploadException>(() => WaitUntilReadyToCommit(folder)).Message);
+            });
+
+            Assert.Contains("AsyncChunkFileTransfer: Starting upload for original file - Big.0003.dat", TraceText);
+        }
+
+        [Fact]
         public void IsReadyToCommit_ThrowsForAFailedUploadUntilTheTrackerIsDeleted()
         {
             string folder = NewUploadFolder();
