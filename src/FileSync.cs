@@ -73,7 +73,7 @@ namespace DataStorageDataSync
         {
         }
 
-        public FileSyncStatusException(string message) : base(message)
+        public FileSyncStatusException(string message) : base(message, null)
         {
         }
 
@@ -198,10 +198,19 @@ namespace DataStorageDataSync
 
             try
             {
-                SaveFileToLocalCache(messageStream, filePath);
+                using (messageStream.Stream)
+                {
+                    SaveFileToLocalCache(messageStream, filePath);
+                }
             }
             catch (Exception e)
             {
+                // A partly saved file goes before the claim is cleared, or the next request would
+                // find it with no row and serve it as a HIT.
+                if (File.Exists(filePath))
+                {
+                    File.Delete(filePath);
+                }
                 MarkFileSyncCompleted(Path.GetFileName(filePath), Path.GetDirectoryName(filePath));
                 LogUtility.logComment("FileSync caught an exception while saving file: " + filePath + " to local server cache after it was downloaded from central server.");
                 LogUtility.logException(e);
@@ -226,8 +235,8 @@ namespace DataStorageDataSync
         }
 
         /// <summary>
-        /// OpenOrCreate does not truncate, so a shorter download over an existing longer file would
-        /// leave old trailing bytes.
+        /// Create truncates, so a shorter download over an existing longer file leaves no old
+        /// trailing bytes.
         /// </summary>
         private static void SaveFileToLocalCache(FileDownloadMessageStream messageStream, string localFilePath)
         {
@@ -242,8 +251,8 @@ namespace DataStorageDataSync
                 Directory.CreateDirectory(Path.GetDirectoryName(localFilePath));
             }
 
-            // Open (or create) the file.
-            using (FileStream outputStream = File.Open(localFilePath, FileMode.OpenOrCreate, FileAccess.Write))
+            // Create (or truncate) the file.
+            using (FileStream outputStream = File.Open(localFilePath, FileMode.Create, FileAccess.Write))
             {
                 long totalBytesRead = 0;
                 int read = 0;

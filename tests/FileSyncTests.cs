@@ -47,6 +47,19 @@ namespace DataStorageDataSync.Tests
         }
 
         [Fact]
+        public void DownloadFileFromCentralServer_OverALongerStaleCopy_LeavesCentralsBytesOnly()
+        {
+            string modelPath = NewModelPath();
+            byte[] bytes = RandomBytes(2000);
+            DataFolder(CentralRoot, modelPath, ("Walls.0004.dat", bytes));
+            string filePath = Path.Combine(DataFolderPath(LocalRoot, modelPath), "Walls.0004.dat");
+            Assert.Equal(SyncStatus.FileSyncMarkedInProgress, FileSync.GetFileSyncStatus(filePath));
+            File.WriteAllBytes(filePath, RandomBytes(5000));
+
+            Assert.Equal(bytes, ReadAll(FileSync.DownloadFileFromCentralServer(filePath).Stream));
+        }
+
+        [Fact]
         public void GetFileSyncStatus_FirstCallerClaimsTheFileAndOthersWaitForIt()
         {
             string folder = DataFolderPath(LocalRoot, NewModelPath());
