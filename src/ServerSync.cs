@@ -33,11 +33,11 @@ namespace DataStorageDataSync
             //#Startup Checks
             //#Check if the CentralServerName got changed from last time.
             string strCentralServerName = string.Empty;
-            // If the central server name cannot be read, an empty name is used. It never matches
-            // the host name, and it is compared as-is with the last used name.
+            // If the central server name cannot be read, there is nothing to compare or sync
+            // against: the pass ends here and the cache is kept until the name can be read.
             if (!FileSync.GetCentralServerName(out strCentralServerName))
             {
-                strCentralServerName = string.Empty;
+                return;
             }
 
             // This is the name DNS resolves for this machine, so the central server name must be

@@ -51,6 +51,21 @@ namespace DataStorageDataSync.Tests
         }
 
         [Fact]
+        public void SyncToServer_WhenTheCentralServerNameCannotBeRead_KeepsTheCache()
+        {
+            string modelPath = NewModelPath();
+            DataFolder(CentralRoot, modelPath, ("Walls.0001.dat", new byte[1]));
+            string storageRoot = NewStorageRoot(CurrentCentralServer);
+            string cached = DataFolder(storageRoot, modelPath, ("Walls.0001.dat", new byte[1]));
+            RunExample(storageRoot);
+            File.WriteAllText(Path.Combine(storageRoot, "DataStorage.ini"), "");
+
+            RunExample(storageRoot);
+
+            Assert.True(File.Exists(Path.Combine(cached, "Walls.0001.dat")));
+        }
+
+        [Fact]
         public void SyncToServer_OnTheCentralServerItself_RemovesTheCacheAndDownloadsNothing()
         {
             string modelPath = NewModelPath();
