@@ -83,11 +83,20 @@ namespace DataStorageDataSync
 
 		public static FileDownloadMessageStream DownloadFileFromCentralServer(string filePath)
 		{
+			initializeCentralServerName();
 			// Opens a new channel on every call instead of reusing ServiceClient; the channel is
-			// not closed here, because the returned stream is read through it.
+			// closed once the reply is in, and the returned stream stays readable after that.
 			IDataService dataService = ProxyGenerator.DataProxy(RevitCentralServerName);
-			FileDownloadMessageStream fileDownMsg = dataService.DownloadFile(new FileDownloadMessage(filePath));
-			return fileDownMsg;
+			IClientChannel channel = dataService as IClientChannel;
+			try
+			{
+				FileDownloadMessageStream fileDownMsg = dataService.DownloadFile(new FileDownloadMessage(filePath));
+				return fileDownMsg;
+			}
+			finally
+			{
+				DataStorageUtils.CloseProxy(ref channel);
+			}
 		}
 
         public static VersionNumber LatestStreamVersion(ServiceModelSessionToken sessionToken, string strStreamName)

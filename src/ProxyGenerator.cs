@@ -41,8 +41,20 @@ namespace DataStorageDataSync
             }
 
             dataServiceClient = channelFactory.CreateChannel(address);
+            // The factory serves this one channel, so it goes when the channel is closed.
+            ((IClientChannel)dataServiceClient).Closed += delegate { channelFactory.Abort(); };
 
-            ((IClientChannel)dataServiceClient).Open();
+            try
+            {
+                ((IClientChannel)dataServiceClient).Open();
+            }
+            catch
+            {
+                // A channel that failed to open, and its factory, are released before rethrowing.
+                ((IClientChannel)dataServiceClient).Abort();
+                channelFactory.Abort();
+                throw;
+            }
 
             return dataServiceClient;
         }

@@ -173,7 +173,7 @@ namespace DataStorageDataSync
         {
             try
             {
-                Ping pingSender = new Ping();
+                using Ping pingSender = new Ping();
                 // If the host gives no reply within 4 s, the ping reports a failed status rather
                 // than blocking.
                 PingReply reply = pingSender.Send(mCentralServerHostName, mPingServerTimeout);
