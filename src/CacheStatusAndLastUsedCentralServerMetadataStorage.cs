@@ -26,7 +26,6 @@ namespace DataStorageDataSync
         private static string sCmdTxtInsertNewRecord;
         private static string sCmdTxtDeleteRecord;
 
-        private static Mutex mutexObj;
         private static string sMutexName;
 
         private enum Columns
@@ -84,15 +83,21 @@ namespace DataStorageDataSync
 
         /// <summary>
         /// Creates the database file and table under a named mutex, so concurrent constructors do
-        /// not both create it. Returns false if it already exists or the mutex is unavailable.
+        /// not both create it. Returns false if it already exists or the mutex is unavailable; with no
+        /// mutex and no database it throws.
         /// </summary>
         static bool InitDatabase(string strDbPath, string strDbName)
         {
             string dbPath = Path.Combine(strDbPath, strDbName);
-            mutexObj = DataStorageUtils.getMutexWithGivenName(sMutexName);
+            Mutex mutexObj = DataStorageUtils.getMutexWithGivenName(sMutexName);
             if (mutexObj == null)
             {
                 LogUtility.logComment("ERROR: Was unable to get mutex with name: " + sMutexName);
+                // An existing database is still used; one that is missing can't be made safely.
+                if (!File.Exists(dbPath))
+                {
+                    throw new DataSyncException(dbPath, DatabaseOperation.Init);
+                }
                 return false;
             }
 

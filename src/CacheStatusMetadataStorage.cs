@@ -31,7 +31,7 @@ namespace DataStorageDataSync
             mDbPath = cachePath;
             mDbName = "LocalServer_Cache.db3";
             mConnectionString = "Data Source=\"" + Path.Combine(mDbPath, mDbName) + "\"";
-            // True only when this call created the file. An existing file, or a failure to get the
+            // True only when this call created the file. An existing file, with or without the
             // named mutex, gives false, so no seed row is written in those cases.
             bool isDbNewlyCreated = InitDatabase(mDbPath, mDbName);
             mParameters = new SQLiteParameter[Enum.GetValues(typeof(Columns)).Length];
@@ -74,7 +74,6 @@ namespace DataStorageDataSync
 
         #region Column Processing
 
-        private static Mutex mutexObj = null;
         private static string sMutexName = "CacheNode_DatabaseInitializationMutex";
         /// <summary>
         /// Creates the database file and table if absent, guarded by a named mutex so two processes
@@ -83,10 +82,15 @@ namespace DataStorageDataSync
         public static bool InitDatabase(string strDbPath, string strDbName)
         {
             string connectionString = Path.Combine(strDbPath, strDbName);
-            mutexObj = SharedUtils.getMutexWithGivenName(sMutexName);
+            Mutex mutexObj = SharedUtils.getMutexWithGivenName(sMutexName);
             if (mutexObj == null)
             {
                 LogUtils.logComment("ERROR: Was unable to get mutex with name: " + sMutexName);
+                // An existing database is still used; one that is missing can't be made safely.
+                if (!File.Exists(connectionString))
+                {
+                    throw new DataSyncException(connectionString, DatabaseOperation.Init);
+                }
                 return false;
             }
             // The existence check and the create must happen under the lock; otherwise a second

@@ -27,7 +27,6 @@ namespace DataStorageDataSync
         private static string sCmdTxtReadFileSyncStatus = null;
         private static string sCmdTxtInsertNewFileRecord = null;
         private static string sCmdTxtDeleteFileRecord = null;
-        private static Mutex mutexObj = null;
         private static string sMutexName = "CachedModel_DatabaseInitializationMutex";
 
         static FileSyncMetadataStorage()
@@ -54,10 +53,15 @@ namespace DataStorageDataSync
             string strDbName = DataStorageUtils.SyncDatabaseName();
             string strDbConnectionPath = Path.Combine(strDbPath, strDbName);
 
-            mutexObj = DataStorageUtils.getMutexWithGivenName(sMutexName);
+            Mutex mutexObj = DataStorageUtils.getMutexWithGivenName(sMutexName);
             if (mutexObj == null)
             {
                 LogUtility.logComment("ERROR: Was unable to get mutex with name: " + sMutexName);
+                // An existing database is still used; one that is missing can't be made safely.
+                if (!File.Exists(strDbConnectionPath))
+                {
+                    throw new DataSyncException(strDbConnectionPath, DatabaseOperation.Init);
+                }
                 return;
             }
 

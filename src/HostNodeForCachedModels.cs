@@ -31,8 +31,8 @@ namespace DataStorageDataSync
             mDbPath = databasePath;
             mDbName = "HostNodeForCachedModels.db3";
             mConnectionString = "Data Source=\"" + Path.Combine(mDbPath,mDbName) + "\"";
-            // The result is ignored; an existing file and a failure to get the mutex both give
-            // false and look the same here.
+            // The result is ignored; an existing file gives false, with or without the mutex,
+            // and a missing one that can't be made without the mutex throws.
             InitDatabase(mDbPath, mDbName);
             mParameters = new SQLiteParameter[Enum.GetValues(typeof(Columns)).Length];
             foreach (Columns col in Enum.GetValues(typeof(Columns)))
@@ -70,7 +70,6 @@ namespace DataStorageDataSync
 
         #region Column Processing
 
-        private static Mutex mutexObj = null;
         private static string sMutexName = "HostNodeForCachedModels_DatabaseInitializationMutex";
         /// <summary>
         /// Works the same as the cache status initializer but uses its own mutex name, so creating
@@ -79,10 +78,15 @@ namespace DataStorageDataSync
         public static bool InitDatabase(string strDbPath, string strDbName)
         {
             string connectionString = Path.Combine(strDbPath, strDbName);
-            mutexObj = SharedUtils.getMutexWithGivenName(sMutexName);
+            Mutex mutexObj = SharedUtils.getMutexWithGivenName(sMutexName);
             if (mutexObj == null)
             {
                 LogUtils.logComment("ERROR: Was unable to get mutex with name: " + sMutexName);
+                // An existing database is still used; one that is missing can't be made safely.
+                if (!File.Exists(connectionString))
+                {
+                    throw new DataSyncException(connectionString, DatabaseOperation.Init);
+                }
                 return false;
             }
             mutexObj.WaitOne();
