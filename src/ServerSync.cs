@@ -386,14 +386,14 @@ namespace DataStorageDataSync
         {
             string strBaseLocalCacheDir = DataStorageUtility.DataStorageUtils.getDefaultStoragePath();
             // A new metadata storage is opened for each call. Nothing is cached between calls.
-            CacheStatusAndLastUsedCentralServerMetadataStorage m_metaStorage = new CacheStatusAndLastUsedCentralServerMetadataStorage(strBaseLocalCacheDir, currentCentralServerName);
-            m_metaStorage.GetLastUsedCentralServerNameAndCacheStatus(out lastUsedCentralServerName, out cacheStatus);
+            CacheStatusAndLastUsedCentralServerMetadataStorage metaStorage = new CacheStatusAndLastUsedCentralServerMetadataStorage(strBaseLocalCacheDir, currentCentralServerName);
+            metaStorage.GetLastUsedCentralServerNameAndCacheStatus(out lastUsedCentralServerName, out cacheStatus);
         }
         public static void UpdateLastUsedCentralServerNameAndCacheStatus(string centralServerName, CacheStatusValue cacheStatus, string currentCentralServerName)
         {
             string strBaseLocalCacheDir = DataStorageUtility.DataStorageUtils.getDefaultStoragePath();
-            CacheStatusAndLastUsedCentralServerMetadataStorage m_metaStorage = new CacheStatusAndLastUsedCentralServerMetadataStorage(strBaseLocalCacheDir, currentCentralServerName);
-            m_metaStorage.UpdateLastUsedCentralServerNameAndCacheStatus(centralServerName, cacheStatus);
+            CacheStatusAndLastUsedCentralServerMetadataStorage metaStorage = new CacheStatusAndLastUsedCentralServerMetadataStorage(strBaseLocalCacheDir, currentCentralServerName);
+            metaStorage.UpdateLastUsedCentralServerNameAndCacheStatus(centralServerName, cacheStatus);
         }
 
          /// <summary>
@@ -451,13 +451,11 @@ namespace DataStorageDataSync
             char[] astrSeparators;
             if (bIsRWSFile)
             {
-                char[] bIsRWSFileSeparators = { '_' };
-                astrSeparators = bIsRWSFileSeparators;
+                astrSeparators = new char[] { '_' };
             }
             else
             {
-                char[] bIsRWSFileSeparators = { '.' };
-                astrSeparators = bIsRWSFileSeparators;
+                astrSeparators = new char[] { '.' };
             }
 
             string[] astrValues = strFileName.Split(astrSeparators);
