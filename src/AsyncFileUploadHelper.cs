@@ -114,13 +114,13 @@ namespace DataStorageDataSync
         // This routine checks async upload tables for completion.
         private static bool IsAsyncUploadFinished(string asyncTrackerFilePath)
         {
-            List<string> exceptions = null;
+            List<string> uploadStatus = null;
             using (AsyncUploadTracker uploadTracker = new AsyncUploadTracker(asyncTrackerFilePath))
             {
-                exceptions = uploadTracker.FileUploadStatus();
+                uploadStatus = uploadTracker.FileUploadStatus();
             }
 
-            if (exceptions == null || exceptions.Count == 0)
+            if (uploadStatus == null || uploadStatus.Count == 0)
             {
                 return true;
             }
@@ -128,15 +128,13 @@ namespace DataStorageDataSync
             {
                 // See if there are any records present in the exceptions table.
                 // If yes, throw an exception.
-                foreach (string exceptionString in exceptions)
+                foreach (string statusEntry in uploadStatus)
                 {
                     // An entry that begins with the delimiter is a logged failure; the delimiter
                     // is stripped so the message holds only the failing name.
-                    if (exceptionString.StartsWith(AsyncUploadTracker.sExceptionDelimiter))
+                    if (statusEntry.StartsWith(AsyncUploadTracker.sExceptionDelimiter))
                     {
-                        DataStorageUtility.Exceptions.AsynchrousFileUploadException ex =
-                            new DataStorageUtility.Exceptions.AsynchrousFileUploadException(exceptionString.Remove(0, AsyncUploadTracker.sExceptionDelimiter.Length));
-                        throw ex;
+                        throw new DataStorageUtility.Exceptions.AsynchrousFileUploadException(statusEntry.Remove(0, AsyncUploadTracker.sExceptionDelimiter.Length));
                     }
                 }
             }
@@ -147,7 +145,6 @@ namespace DataStorageDataSync
 
         public static bool UploadAsyncToCentralInProgress(string fileName, string modelPath)
         {
-            string filePath = Path.Combine(modelPath, fileName);
             string modelAsyncTrackerFilePath = GetModelTrackerFilePath(modelPath);
             using (AsyncUploadTracker uploadTracker = new AsyncUploadTracker(modelAsyncTrackerFilePath))
             {
@@ -331,10 +328,10 @@ namespace DataStorageDataSync
             LogUtility.logComment("AsyncChunkFileTransfer: Upload started for all the chunks. Starting Upload Finish");
             // The checksum of the whole file goes to the server, which checks it against the
             // reassembled result.
-            AsyncThreadChunkFileUploadFinishInfo state1 = new AsyncThreadChunkFileUploadFinishInfo(sessionToken,
+            AsyncThreadChunkFileUploadFinishInfo finishState = new AsyncThreadChunkFileUploadFinishInfo(sessionToken,
                 filePath, modelName, modelTrackerFilePath, DataStorageUtils.calculateMD5ChecksumForFile(filePath),
                 chunkSize, fileChunks);
-            ThreadPool.QueueUserWorkItem(UploadFinish, state1);
+            ThreadPool.QueueUserWorkItem(UploadFinish, finishState);
         }
 
         /// <summary>
@@ -420,10 +417,10 @@ namespace DataStorageDataSync
             }
             else
             {
-                AsyncThreadFileModelInfo state1 = new AsyncThreadFileModelInfo(state.SessionToken,
+                AsyncThreadFileModelInfo wholeFileState = new AsyncThreadFileModelInfo(state.SessionToken,
                     state.FilePath, state.ModelName, state.ModelTrackerFilePath);
                 LogUtility.logComment("AsyncChunkFileTransfer: Starting upload for original file - " + fileName);
-                ThreadPool.QueueUserWorkItem(UploadFile, state1);
+                ThreadPool.QueueUserWorkItem(UploadFile, wholeFileState);
             }
         }
 
