@@ -148,14 +148,14 @@ namespace DataStorageDataSync
         /// The parameter objects are shared by this instance, so the values set here replace those
         /// of any earlier command.
         /// </summary>
-        private void CreateCmdWithCentralServerNameAndCacheStatusParam(SQLiteCommand sqlCmdWithFileNameParam,
+        private void CreateCmdWithCentralServerNameAndCacheStatusParam(SQLiteCommand sqlCmd,
                                                                     string cmdTxt,
                                                                     string centralServerName,
                                                                     ServerSync.CacheStatusValue cacheStatus)
         {
-            sqlCmdWithFileNameParam.CommandText = cmdTxt;
-            sqlCmdWithFileNameParam.Parameters.Add(mParameters[(int)Columns.LastUsedCentralServer]);
-            sqlCmdWithFileNameParam.Parameters.Add(mParameters[(int)Columns.CacheStatus]);
+            sqlCmd.CommandText = cmdTxt;
+            sqlCmd.Parameters.Add(mParameters[(int)Columns.LastUsedCentralServer]);
+            sqlCmd.Parameters.Add(mParameters[(int)Columns.CacheStatus]);
             mParameters[(int)Columns.LastUsedCentralServer].Value = centralServerName;
             mParameters[(int)Columns.CacheStatus].Value = cacheStatus;
         }

@@ -81,15 +81,15 @@ namespace DataStorageDataSync
         /// </summary>
         public static bool InitDatabase(string strDbPath, string strDbName)
         {
-            string connectionString = Path.Combine(strDbPath, strDbName);
+            string dbPath = Path.Combine(strDbPath, strDbName);
             Mutex mutexObj = SharedUtils.getMutexWithGivenName(sMutexName);
             if (mutexObj == null)
             {
                 LogUtils.logComment("ERROR: Was unable to get mutex with name: " + sMutexName);
                 // An existing database is still used; one that is missing can't be made safely.
-                if (!File.Exists(connectionString))
+                if (!File.Exists(dbPath))
                 {
-                    throw new DataSyncException(connectionString, DatabaseOperation.Init);
+                    throw new DataSyncException(dbPath, DatabaseOperation.Init);
                 }
                 return false;
             }
@@ -98,13 +98,13 @@ namespace DataStorageDataSync
             mutexObj.WaitOne();
             try
             {
-                if (File.Exists(connectionString))
+                if (File.Exists(dbPath))
                 {
                     return false;
                 }
-                DatabaseAccessor.CreateSQLiteFile(connectionString);
-                string connection = "Data Source=\"" + connectionString + "\"";
-                using (SQLiteConnectionManager connectionManager = new SQLiteConnectionManager(connection))
+                DatabaseAccessor.CreateSQLiteFile(dbPath);
+                string connectionString = "Data Source=\"" + dbPath + "\"";
+                using (SQLiteConnectionManager connectionManager = new SQLiteConnectionManager(connectionString))
                 {
                     using (SQLiteCommand cmd = connectionManager.Connection.CreateCommand())
                     {
@@ -115,12 +115,12 @@ namespace DataStorageDataSync
             }
             catch (SQLiteException ex)
             {
-                if (File.Exists(connectionString))
+                if (File.Exists(dbPath))
                 {
-                    File.Delete(connectionString);
+                    File.Delete(dbPath);
                 }
                 LogUtils.logException(ex);
-                throw new DataSyncException(connectionString, DatabaseOperation.Init, ex);
+                throw new DataSyncException(dbPath, DatabaseOperation.Init, ex);
             }
             finally
             {
@@ -133,10 +133,10 @@ namespace DataStorageDataSync
         /// The parameter objects are shared by the whole instance and rebound on each call, so two
         /// commands built at once on the same instance would share one value.
         /// </summary>
-        private void CreateCmdWithCacheStatusParam(SQLiteCommand sqlCmdWithFileNameParam, string cmdTxt, FileSync.CacheStatus cacheStatus)
+        private void CreateCmdWithCacheStatusParam(SQLiteCommand sqlCmd, string cmdTxt, FileSync.CacheStatus cacheStatus)
         {
-            sqlCmdWithFileNameParam.CommandText = cmdTxt;
-            sqlCmdWithFileNameParam.Parameters.Add(mParameters[(int)Columns.CacheStatus]);
+            sqlCmd.CommandText = cmdTxt;
+            sqlCmd.Parameters.Add(mParameters[(int)Columns.CacheStatus]);
             mParameters[(int)Columns.CacheStatus].Value = cacheStatus;
         }
 
@@ -180,7 +180,7 @@ namespace DataStorageDataSync
         /// </summary>
         public FileSync.CacheStatus GetCacheStatus()
         {
-            FileSync.CacheStatus strRes = FileSync.CacheStatus.Invalid;
+            FileSync.CacheStatus cacheStatus = FileSync.CacheStatus.Invalid;
             try
             {
                 using (SQLiteConnectionManager connectionManager = new SQLiteConnectionManager(mConnectionString))
@@ -197,7 +197,7 @@ namespace DataStorageDataSync
                                     // SQLite hands back INTEGER columns as long, so this cast to
                                     // long must come before the enum cast; unboxing straight to
                                     // the enum would throw.
-                                    strRes = (FileSync.CacheStatus)(long)resultSet["CacheStatus"];
+                                    cacheStatus = (FileSync.CacheStatus)(long)resultSet["CacheStatus"];
                                 }
                             }
                         }
@@ -209,7 +209,7 @@ namespace DataStorageDataSync
                 LogUtils.logException(ex);
                 throw new DataSyncException(Path.Combine(mDbPath, mDbName), DatabaseOperation.Read, ex);
             }
-            return strRes;
+            return cacheStatus;
         }
 
         /// <summary>

@@ -138,7 +138,6 @@ namespace DataStorageDataSync
                 {
                     using (SQLiteConnectionManager sqlConManager = new SQLiteConnectionManager(mConnectionString))
                     {
-                        using (mSqlCmdReadFileSyncStatus = sqlConManager.Connection.CreateCommand())
                         using (SQLiteTransaction sqlTrans = sqlConManager.BeginTransaction())
                         {
                             using (mSqlCmdReadFileSyncStatus = sqlConManager.Connection.CreateCommand())

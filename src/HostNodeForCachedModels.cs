@@ -77,28 +77,28 @@ namespace DataStorageDataSync
         /// </summary>
         public static bool InitDatabase(string strDbPath, string strDbName)
         {
-            string connectionString = Path.Combine(strDbPath, strDbName);
+            string dbPath = Path.Combine(strDbPath, strDbName);
             Mutex mutexObj = SharedUtils.getMutexWithGivenName(sMutexName);
             if (mutexObj == null)
             {
                 LogUtils.logComment("ERROR: Was unable to get mutex with name: " + sMutexName);
                 // An existing database is still used; one that is missing can't be made safely.
-                if (!File.Exists(connectionString))
+                if (!File.Exists(dbPath))
                 {
-                    throw new DataSyncException(connectionString, DatabaseOperation.Init);
+                    throw new DataSyncException(dbPath, DatabaseOperation.Init);
                 }
                 return false;
             }
             mutexObj.WaitOne();
             try
             {
-                if (File.Exists(connectionString))
+                if (File.Exists(dbPath))
                 {
                     return false;
                 }
-                DatabaseAccessor.CreateSQLiteFile(connectionString);
-                string connection = "Data Source=\"" + connectionString + "\"";
-                using (SQLiteConnectionManager connectionManager = new SQLiteConnectionManager(connection))
+                DatabaseAccessor.CreateSQLiteFile(dbPath);
+                string connectionString = "Data Source=\"" + dbPath + "\"";
+                using (SQLiteConnectionManager connectionManager = new SQLiteConnectionManager(connectionString))
                 {
                     using (SQLiteCommand cmd = connectionManager.Connection.CreateCommand())
                     {
@@ -109,12 +109,12 @@ namespace DataStorageDataSync
             }
             catch (SQLiteException ex)
             {
-                if (File.Exists(connectionString))
+                if (File.Exists(dbPath))
                 {
-                    File.Delete(connectionString);
+                    File.Delete(dbPath);
                 }
                 LogUtils.logException(ex);
-                throw new DataSyncException(connectionString, DatabaseOperation.Init, ex);
+                throw new DataSyncException(dbPath, DatabaseOperation.Init, ex);
             }
             finally
             {
