@@ -90,8 +90,7 @@ namespace DataStorageDataSync
 			IClientChannel channel = dataService as IClientChannel;
 			try
 			{
-				FileDownloadMessageStream fileDownMsg = dataService.DownloadFile(new FileDownloadMessage(filePath));
-				return fileDownMsg;
+				return dataService.DownloadFile(new FileDownloadMessage(filePath));
 			}
 			finally
 			{
@@ -101,12 +100,11 @@ namespace DataStorageDataSync
 
         public static VersionNumber LatestStreamVersion(ServiceModelSessionToken sessionToken, string strStreamName)
         {
-              VersionNumber nLatest = new VersionNumber();
               try
               {
              // Any failure drops the cached channel before rethrowing, so a faulted WCF channel is
              // never reused.
-             nLatest = ServiceClient.LatestStreamVersion(sessionToken, strStreamName);
+             return ServiceClient.LatestStreamVersion(sessionToken, strStreamName);
 
               }
               catch
@@ -114,24 +112,19 @@ namespace DataStorageDataSync
                   CloseProxy();
                   throw;
               }
-             
-             return nLatest;
         }
 
         public static VersionNumber LatestAndEarliestStreamVersions(ServiceModelSessionToken sessionToken, string strStreamName, out VersionNumber nEarliestStreamVersion)
         {
-              VersionNumber nLatest = new VersionNumber();
             try
             {
-                nLatest = ServiceClient.LatestAndEarliestStreamVersions(sessionToken, strStreamName, out nEarliestStreamVersion);
+                return ServiceClient.LatestAndEarliestStreamVersions(sessionToken, strStreamName, out nEarliestStreamVersion);
             }
             catch
             {
                 CloseProxy();
                 throw;
             }
-
-            return nLatest;
         }
 
         public static string GetStreamFileNamesForVersion(ServiceModelSessionToken sessionToken, string strStreamName, VersionNumber nStreamVersion)

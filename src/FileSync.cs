@@ -254,7 +254,6 @@ namespace DataStorageDataSync
             // Create (or truncate) the file.
             using (FileStream outputStream = File.Open(localFilePath, FileMode.Create, FileAccess.Write))
             {
-                long totalBytesRead = 0;
                 int read = 0;
                 do
                 {
@@ -266,7 +265,6 @@ namespace DataStorageDataSync
                     {
                         outputStream.Write(buffer, 0, read);
                     }
-                    totalBytesRead += read;
                } while (read > 0);
             }
         }
